@@ -1,0 +1,15 @@
+namespace VitalSigns.Core;
+
+/// <summary>
+/// What the player picks in the mod settings.
+/// </summary>
+public sealed record Options(
+  bool Weight = true,
+  bool Stripes = true,
+  bool Tooltips = true,
+  bool GameText = true,
+  bool Cures = true,
+  int BarSize = 80,
+  int BuffSize = 80,
+  bool Fitness = true,
+  int TooltipSize = 80);
