@@ -9,8 +9,8 @@ namespace VitalSigns.Adapters;
 internal static class BuffBook
 {
     private const string ColdTag = "ColdDebuff";
-    private const string SuppressibleTag = "SuppressibleDebuff";
-    private const string SuppressorTag = "DebuffSuppressor";
+    internal const string SuppressibleTag = "SuppressibleDebuff";
+    internal const string SuppressorTag = "DebuffSuppressor";
     private const string ColdReduceEffect = "Buff/AE_ColdDebuffReduce";
     private const string CondOnOtherBuffEffect = "Buff/Buff_CondOnOtherBuff";
 
@@ -131,18 +131,18 @@ internal static class BuffBook
             IsCold: HasTag(buff, ColdTag),
             IsSuppressible: suppressible,
             Interval: e?.BuffInterval ?? 0,
-            ExpectedInterval: e == null ? z4 : new double[] { e.BuffSatietyInterval, e.BuffMoraleInterval,
+            Every: e == null ? z4 : new double[] { e.BuffSatietyInterval, e.BuffMoraleInterval,
                 e.BuffStaminaInterval, e.BuffVitalityInterval },
-            Start: e == null ? z4 : new double[] { e.BuffSatietyStart, e.BuffMoraleStart, e.BuffStaminaStart, e.BuffVitalityStart },
-            End: e == null ? z4 : new double[] { e.BuffSatietyEnd, e.BuffMoraleEnd, e.BuffStaminaEnd, e.BuffVitalityEnd },
+            AtStart: e == null ? z4 : new double[] { e.BuffSatietyStart, e.BuffMoraleStart, e.BuffStaminaStart, e.BuffVitalityStart },
+            AtEnd: e == null ? z4 : new double[] { e.BuffSatietyEnd, e.BuffMoraleEnd, e.BuffStaminaEnd, e.BuffVitalityEnd },
             Max: e == null ? z4 : new double[] { e.BuffSatietyMax, e.BuffMoraleMax, e.BuffStaminaMax, e.BuffVitalityMax },
-            Add: e == null ? z4 : new double[] { e.BuffSatietyAdd, e.BuffMoraleAdd, e.BuffStaminaAdd, e.BuffVitalityAdd },
-            Del: e == null ? z4 : new double[] { e.BuffSatietyDel, e.BuffMoraleDel, e.BuffStaminaDel, e.BuffVitalityDel },
+            Gain: e == null ? z4 : new double[] { e.BuffSatietyAdd, e.BuffMoraleAdd, e.BuffStaminaAdd, e.BuffVitalityAdd },
+            Loss: e == null ? z4 : new double[] { e.BuffSatietyDel, e.BuffMoraleDel, e.BuffStaminaDel, e.BuffVitalityDel },
             Speed: e?.BuffSpeed ?? 0,
-            SatietyFoodRatio: e == null ? z11 : SatietyFood(e),
-            MoraleFoodRatio: e == null ? z11 : MoraleFood(e),
-            ImmunityItemIds: CuresOf.TryGetValue(buffId, out List<int>? cures) ? cures : NoItems,
-            SuppressedBy: suppressedBy);
+            SatietyFood: e == null ? z11 : SatietyFood(e),
+            MoraleFood: e == null ? z11 : MoraleFood(e),
+            Cures: CuresOf.TryGetValue(buffId, out List<int>? cures) ? cures : NoItems,
+            Suppressors: suppressedBy);
     }
 
     private static double[] SatietyFood(Config_Effect e) => new double[]

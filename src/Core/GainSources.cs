@@ -28,9 +28,7 @@ public static class GainSources
             int at = stars.FindIndex(source => source.Name == name);
             if (at >= 0)
             {
-                GainSource source = stars[at];
-                source.Ratio += part;
-                stars[at] = source;
+                stars[at] = stars[at] with { Ratio = stars[at].Ratio + part };
             }
             else
             {

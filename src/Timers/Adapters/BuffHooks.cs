@@ -56,7 +56,7 @@ internal static class BuffHooks
         catch (Exception ex)
         {
             // Unpatch first: a half-installed patch set must never be left behind.
-            harmony.UnpatchSelf();
+            harmony.UnpatchAll(harmony.Id);
             log("could not hook buff times, every buff keeps the game's own time: " + ex.Message);
             return false;
         }

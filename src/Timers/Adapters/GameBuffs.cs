@@ -47,14 +47,14 @@ internal static class GameBuffs
             (string NameEn, string NameZh) name = BuffText.Pick(
                 preferChinese,
                 Current(config, configured.Name),
-                Text(config, configured.Name, LanguageType.Chinese),
                 Text(config, configured.Name, LanguageType.English),
+                Text(config, configured.Name, LanguageType.Chinese),
                 NonEmpty(configured.Name_Local));
             (string DescEn, string DescZh) description = BuffText.Pick(
                 preferChinese,
                 Current(config, configured.Des),
-                Text(config, configured.Des, LanguageType.Chinese),
                 Text(config, configured.Des, LanguageType.English),
+                Text(config, configured.Des, LanguageType.Chinese),
                 NonEmpty(configured.Des_Local));
             found.Add(new BuffEntry(
                 configured.ID,

@@ -84,7 +84,7 @@ internal sealed class WebPage
     private string Script() => _script ??= Resource(TabResource);
 
     /// <summary>Given a named resource, load it.</summary>
-    private static string Resource(string name)
+    internal static string Resource(string name)
     {
         using var stream = typeof(WebPage).Assembly.GetManifestResourceStream(name)
                            ?? throw new InvalidOperationException(name + " is not embedded");

@@ -1,7 +1,4 @@
-using EXILED.Structs;
 using VitalSigns.Timers;
-using VitalSigns.Timers.Data;
-using Il2CppInterop.Runtime.Injection;
 
 namespace VitalSigns.Timers.Core;
 
