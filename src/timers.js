@@ -84,15 +84,13 @@
   button.onclick = () => toggle(panel.hidden);
   close.onclick = () => toggle(false);
 
-  // The tab goes with the game's own tabs when they are there; the page may draw them late or
-  // redraw them, so this is checked again every few seconds.
+  // The tab goes with the game's own tabs when they are there, else it floats at the top.
   const mount = () => {
-    if (!document.body) return;
-    if (!style.isConnected) document.head ? document.head.append(style) : document.body.prepend(style);
-    if (!panel.isConnected) document.body.append(panel);
+    document.head.append(style);
+    document.body.append(panel);
     const tabs = $('tabs');
-    if (tabs && button.parentNode !== tabs) tabs.append(button);
-    else if (!tabs && !button.isConnected) document.body.prepend(button);
+    if (tabs) tabs.append(button);
+    else document.body.prepend(button);
     button.classList.toggle('slv-timers-float', !tabs);
   };
 
@@ -171,6 +169,4 @@
   const api = { data, saved };
   window.__slvtimers = api;
   mount();
-  // Also mounts a page that had no body yet; stops itself once a later run has replaced this one.
-  const timer = setInterval(() => (window.__slvtimers === api ? mount() : clearInterval(timer)), 2000);
 })();

@@ -80,7 +80,7 @@ namespace GameCore.HotUpdate.ReduxUI
             {
                 ExecutablePath = "/usr/bin/chromium",
                 Headless = string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")),
-                DefaultViewport = new ViewPortOptions { Width = 1280, Height = 720 },
+                DefaultViewport = null,
                 Args = ["--no-sandbox", "--disable-gpu", "--disable-background-networking", "--disable-component-update",
                     "--disable-sync", "--no-first-run", "--window-size=1280,800"],
             });

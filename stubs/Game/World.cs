@@ -15,12 +15,13 @@ public sealed class World
     private readonly WorldFile _file;
     private readonly List<WorldEvent> _events;
     private double _realSeconds;
+    private bool _isSaveLoaded;
     private string? _hud;
 
-    private World(WorldFile file)
+    private World(WorldFile file, bool withEvents)
     {
         _file = file;
-        _events = file.Events.OrderBy(e => e.At).ToList();
+        _events = withEvents ? file.Events.OrderBy(e => e.At).ToList() : new List<WorldEvent>();
     }
 
     // The plug-ins the host lists as loaded beside this one, by GUID with their versions.
@@ -33,7 +34,8 @@ public sealed class World
 
     public BattleLogicWorld? Battle => BaseSingleton<BattleLogicWorld>.IsInstanceCreated ? BattleLogicWorld.Instance : null;
 
-    public static World Load(string path)
+    // Without its events the world changes only as its caller says, as a test needs.
+    public static World Load(string path, bool withEvents = true)
     {
         WorldFile file = JsonSerializer.Deserialize<WorldFile>(File.ReadAllText(path), new JsonSerializerOptions
         {
@@ -42,7 +44,7 @@ public sealed class World
             ReadCommentHandling = JsonCommentHandling.Skip,
             Converters = { new JsonStringEnumConverter() },
         })!;
-        var world = new World(file);
+        var world = new World(file, withEvents);
 
         var config = new ConfigManager();
         foreach (Config_Buff buff in file.Buffs) config._Config_Buff_Dict[buff.ID] = buff;
@@ -62,7 +64,6 @@ public sealed class World
         battle._BTEffectManager.DuringFix = file.BuffTimeRatio;
         battle._BTEffectManager.DuringAdd = file.BuffTimeBonus;
         BaseSingleton<BattleLogicWorld>.Set(battle);
-        battle.Player.Buffs.LoadGame(file.RunningBuffs);
         return world;
     }
 
@@ -91,6 +92,9 @@ public sealed class World
 
     public void Tick(float realSeconds)
     {
+        // The game loads the save on its first frame, after the plug-ins have loaded.
+        if (!_isSaveLoaded && Battle is { } loading) loading.Player.Buffs.LoadGame(_file.RunningBuffs);
+        _isSaveLoaded = true;
         _realSeconds += realSeconds;
         UnityEngine.Time.unscaledTime += realSeconds;
         if (Battle is { } battle)
