@@ -97,9 +97,8 @@
   const data = (d) => {
     save.disabled = false;
     const cats = d.categories || [];
-    const problems = (d.problems || []).length
-      ? el('ul', { id: 'slv-timers-problems' }, ...d.problems.map((p) => el('li', { textContent: p })))
-      : null;
+    // An empty list when there are none, since replaceChildren would show a null as text.
+    const problems = el('ul', { id: 'slv-timers-problems' }, ...(d.problems || []).map((p) => el('li', { textContent: p })));
     const globals = el('div', { className: 'slv-grid' },
       el('label', {}, t('Global Good', '全局增益'), box('slv-timers-good', d.good, d.min, d.max)),
       el('label', {}, t('Global Bad', '全局减益'), box('slv-timers-bad', d.bad, d.min, d.max)));

@@ -16,7 +16,7 @@
       l: '{s} loss', v: 'Speed', f: '{f} satiety', o: '{f} morale'
     },
     zh: {
-      stats: ['饱腹', '心情', '体力', '生命'], fit: '健康', wellFed: '吃饱', over: '超重',
+      stats: ['饱腹', '心情', '体力', '生命'], fit: '健康', wellFed: '饱腹富余', over: '超重',
       gain: '增益', loss: '消耗', ngain: '自然恢复', nloss: '自然消耗',
       coming: '即将损失', src: '增益来源', food: '食物加成',
       left: '剩余时间', layers: '层数', tick: '每跳间隔', supBy: '被压制：',
@@ -83,7 +83,7 @@
   function num(v) { var n = Math.round((+v || 0) * 10) / 10; return (n > 0 ? '+' : '') + n; }
   // Game seconds as h:mm:ss.
   function clock(s) {
-    s = Math.max(0, Math.floor(s));
+    s = Math.max(0, Math.round(s));
     var m = Math.floor(s / 60) % 60, x = s % 60;
     return Math.floor(s / 3600) + ':' + (m < 10 ? '0' : '') + m + ':' + (x < 10 ? '0' : '') + x;
   }
