@@ -261,8 +261,8 @@
     box.title = ((c.d.names && c.d.names.overweight) || c.T.over) + ': ' + w[2];
   }
 
-  // A second copy takes over the first one's last data, so apply(now) keeps working.
-  var old = window.__slvitals, last = old && old.last ? old.last() : null;
+  // The data last drawn, for apply(now) to redraw at a new time; every install brings its own.
+  var last = null;
 
   function apply(now, data) {
     if (data === undefined) data = last;
@@ -280,5 +280,5 @@
     return q('.stat-bar') ? 'ok' : 'nobar';
   }
 
-  window.__slvitals = { apply: apply, last: function () { return last; } };
+  window.__slvitals = { apply: apply };
 })();

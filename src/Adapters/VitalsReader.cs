@@ -51,7 +51,11 @@ internal static class VitalsReader
         {
             double coldFactor = BuffBook.ColdFactor(config, buffs.Select(buff => buff.ConfigId));
             List<ItemCount> items = rules.Values.SelectMany(rule => rule.Cures.Concat(rule.Suppressors)).Distinct()
-                .Select(id => BuffBook.Item(config, id, isChinese) is var (name, icon) ? new ItemCount(id, name, icon, bag.GetItemCount(id)) : default)
+                .Select(id =>
+                {
+                    (string name, string icon) = BuffBook.Item(config, id, isChinese);
+                    return new ItemCount(id, name, icon, bag.GetItemCount(id));
+                })
                 .ToList();
             // Satiety is stat 0 and Morale stat 1; food tiers count from 1.
             List<FoodMod> foodMods = new();
