@@ -60,6 +60,7 @@ public sealed class AlertWatch
     public void Reset()
     {
         _hasReading = false;
+        Array.Clear(_zones);
     }
 
     /// <summary>

@@ -8,6 +8,9 @@ public sealed class ReplySlot
 {
     private int _current;
     private string? _reply;
+    // Offer's check and store must not straddle an Open, or a late reply lands after Open
+    // has cleared the slot.
+    private readonly object _gate = new();
 
     // Takes a number and forgets the last one's reply: an answer that outlives its
     // wait has to name its call.
@@ -15,17 +18,23 @@ public sealed class ReplySlot
     {
         // The number goes up before the old reply is cleared, so an Offer for the earlier call can
         // no longer match.
-        int number = Interlocked.Increment(ref _current);
-        Interlocked.Exchange(ref _reply, null);
-        return number;
+        lock (_gate)
+        {
+            int number = Interlocked.Increment(ref _current);
+            Interlocked.Exchange(ref _reply, null);
+            return number;
+        }
     }
 
     public void Offer(int call, string reply)
     {
         // Replies from superseded calls are dropped.
-        if (call == Volatile.Read(ref _current))
+        lock (_gate)
         {
-            Interlocked.Exchange(ref _reply, reply);
+            if (call == Volatile.Read(ref _current))
+            {
+                Interlocked.Exchange(ref _reply, reply);
+            }
         }
     }
 
