@@ -17,7 +17,7 @@ namespace VitalSigns;
 /// loads without it.
 /// </summary>
 [BepInPlugin(Guid, "Vital Signs", Version)]
-[BepInDependency("com.dev.survivallog.exiledtoolkit", ">=0.11.0")]
+[BepInDependency(OptionalLive.ToolkitGuid, OptionalLive.ToolkitVersion)]
 [BepInDependency(ModManagerGuid, BepInDependency.DependencyFlags.SoftDependency)]
 public sealed class Plugin : BasePlugin
 {
@@ -145,7 +145,7 @@ public sealed class Plugin : BasePlugin
             d.BarSize.Value, d.BuffSize.Value, d.Fitness.Value, d.TooltipSize.Value);
 
     private static AlertOptions ReadAlerts(AlertSettings a) =>
-        new(a.Satiety.Value, a.Morale.Value, a.Stamina.Value, a.Life.Value, a.Fitness.Value, Math.Clamp(a.LowAt.Value, 5, 90));
+        new(a.Satiety.Value, a.Morale.Value, a.Stamina.Value, a.Life.Value, a.Fitness.Value, Math.Clamp(a.LowAt.Value, AlertOptions.MinLowAt, AlertOptions.MaxLowAt));
 
     private DisplaySettings DisplayEntries()
     {
@@ -155,21 +155,21 @@ public sealed class Plugin : BasePlugin
         ConfigEntry<bool> gameText = Show("StatTooltipGameText", "Keep the game's own description at the bottom of the stat tooltips. Only applies when ExtendedTooltips is on.", "在属性提示底部保留游戏原有的说明。仅在开启 ExtendedTooltips 时生效。");
         ConfigEntry<bool> cures = Show("CuresInTooltips", "List the items that cure or suppress a debuff in its tooltip, with how many of each you have. Only applies when ExtendedTooltips is on.", "在负面状态的提示中列出可以治愈或压制它的物品，以及你拥有的数量。仅在开启 ExtendedTooltips 时生效。");
         ConfigEntry<bool> fitness = Show("FitnessBar", "Show a Fitness bar under the Life bar, with a hover box that says what Fitness does and how close you are to Weakened.", "在「生命」条下方显示健康条，悬停提示说明健康的作用以及距离「亚健康」还有多远。");
-        ConfigEntry<int> barSize = Config.Bind("Display", "BarSize", 80, new ConfigDescription(
+        ConfigEntry<int> barSize = Config.Bind("Display", "BarSize", BarSize.Default, new ConfigDescription(
             "How big the Satiety, Morale, Stamina, Life and Fitness bars are drawn, in percent of " +
             "the game's size, from 50 to 150. 100 is the game's size. Their hover boxes have their " +
             "own size, BarTooltipSize.\n「饱腹」「心情」「体力」「生命」和健康条的显示大小，为游戏原尺寸的百分比，范围 50 到 150。" +
-            "100 为游戏原尺寸。属性条的悬停提示大小由 BarTooltipSize 单独设置。", new AcceptableValueRange<int>(50, 150)));
-        ConfigEntry<int> buffSize = Config.Bind("Display", "BuffSize", 80, new ConfigDescription(
+            "100 为游戏原尺寸。属性条的悬停提示大小由 BarTooltipSize 单独设置。", new AcceptableValueRange<int>(BarSize.Min, BarSize.Max)));
+        ConfigEntry<int> buffSize = Config.Bind("Display", "BuffSize", BarSize.Default, new ConfigDescription(
             "How big the buffs next to the bars are drawn, in percent of the game's size, from 50 " +
             "to 150. Their hover boxes grow and shrink with them. At the same number as BarSize " +
             "they sit in proportion to the bars. 100 is the game's size.\n属性条旁状态的显示大小，为游戏原尺寸的百分比，范围 50 到 150。" +
-            "状态的悬停提示会一起缩放。与 BarSize 数值相同时，状态与属性条比例协调。100 为游戏原尺寸。", new AcceptableValueRange<int>(50, 150)));
-        ConfigEntry<int> tooltipSize = Config.Bind("Display", "BarTooltipSize", 80, new ConfigDescription(
+            "状态的悬停提示会一起缩放。与 BarSize 数值相同时，状态与属性条比例协调。100 为游戏原尺寸。", new AcceptableValueRange<int>(BarSize.Min, BarSize.Max)));
+        ConfigEntry<int> tooltipSize = Config.Bind("Display", "BarTooltipSize", BarSize.TooltipDefault, new ConfigDescription(
             "How big the hover boxes of the Satiety, Morale, Stamina, Life and Fitness bars are " +
             "drawn, in percent of the game's size, from 50 to 150, whatever BarSize is. 100 is the game's size."
             + "\n「饱腹」「心情」「体力」「生命」和健康条悬停提示的显示大小，为游戏原尺寸的百分比，范围 50 到 150，不受 BarSize 影响。"
-            + "100 为游戏原尺寸。", new AcceptableValueRange<int>(50, 150)));
+            + "100 为游戏原尺寸。", new AcceptableValueRange<int>(BarSize.Min, BarSize.Max)));
         return new DisplaySettings(weight, stripes, tooltips, gameText, cures, fitness, barSize, buffSize, tooltipSize);
     }
 
@@ -187,11 +187,11 @@ public sealed class Plugin : BasePlugin
         ConfigEntry<bool> fitness = Config.Bind("Alerts", "Fitness", true, new ConfigDescription(
             "Show a warning when Fitness drops below 40, close to Weakened, and again below 30, where you become Weakened." +
             "\n健康降到40以下（接近「亚健康」）时提醒，降到30以下（陷入「亚健康」）时再次提醒。"));
-        ConfigEntry<int> lowAt = Config.Bind("Alerts", "LowAt", 20, new ConfigDescription(
+        ConfigEntry<int> lowAt = Config.Bind("Alerts", "LowAt", AlertOptions.DefaultLowAt, new ConfigDescription(
             "How low Satiety, Morale, Stamina or Life gets before it warns, in percent of the stat's maximum, from 5 to 90. " +
             "20 is where the game turns the bar red. A stat warns again only after it climbs 5 back over this." +
             "\n「饱腹」「心情」「体力」或「生命」降到多少时提醒，为该属性上限的百分比，范围 5 到 90。20 是游戏把属性条变红的位置。属性回升超过这个值 5 以上后才会再次提醒。",
-            new AcceptableValueRange<int>(5, 90)));
+            new AcceptableValueRange<int>(AlertOptions.MinLowAt, AlertOptions.MaxLowAt)));
         return new AlertSettings(satiety, morale, stamina, life, fitness, lowAt);
     }
 

@@ -16,7 +16,7 @@ internal static class AlertToast
   public static void Show(Alert alert, bool isChinese, Action<string> log)
   {
     var notice = AlertText.Of(alert, isChinese);
-    var request = new ToastRequest("Vital Signs", notice.Title) { Body = notice.Body };
+    var request = new ToastRequest(AlertText.Source, notice.Title) { Body = notice.Body };
     // Severe alerts show as warnings, all others as info.
     request.Kind = notice.IsSevere ? ToastKind.Warning : ToastKind.Info;
     request.Key  = notice.Key;

@@ -59,7 +59,7 @@ internal static class BuffBook
         var foodTypes = config._Config_FoodType_Dict;
         // Food tiers are numbered 1 to 11, matching the eleven ratio slots; a tier that is missing
         // shows as "#i" to keep the positions aligned.
-        for (int i = 1; i <= 11; i++)
+        for (int i = 1; i <= BuffRule.FoodTypes; i++)
             FoodNames.Add(foodTypes is not null && foodTypes.TryGetValue(i, out Config_FoodType? food) && food is not null
                 ? Text(config, food.Name, isChinese) ?? $"#{i}"
                 : $"#{i}");
@@ -122,8 +122,8 @@ internal static class BuffBook
                 if (!suppressedBy.Contains(id)) suppressedBy.Add(id);
 
         // Buffs with no effect get all-zero arrays of the same lengths, 4 stats and 11 food tiers.
-        var z4 = new double[4];
-        var z11 = new double[11];
+        var zeroStats = new double[BuffRule.Stats];
+        var zeroFoods = new double[BuffRule.FoodTypes];
         return new BuffRule(
             Id: buffId,
             Name: Text(config, buff.Name, isChinese) ?? $"#{buffId}",
@@ -131,16 +131,16 @@ internal static class BuffBook
             IsCold: HasTag(buff, ColdTag),
             IsSuppressible: suppressible,
             Interval: e?.BuffInterval ?? 0,
-            Every: e == null ? z4 : new double[] { e.BuffSatietyInterval, e.BuffMoraleInterval,
+            Every: e == null ? zeroStats : new double[] { e.BuffSatietyInterval, e.BuffMoraleInterval,
                 e.BuffStaminaInterval, e.BuffVitalityInterval },
-            AtStart: e == null ? z4 : new double[] { e.BuffSatietyStart, e.BuffMoraleStart, e.BuffStaminaStart, e.BuffVitalityStart },
-            AtEnd: e == null ? z4 : new double[] { e.BuffSatietyEnd, e.BuffMoraleEnd, e.BuffStaminaEnd, e.BuffVitalityEnd },
-            Max: e == null ? z4 : new double[] { e.BuffSatietyMax, e.BuffMoraleMax, e.BuffStaminaMax, e.BuffVitalityMax },
-            Gain: e == null ? z4 : new double[] { e.BuffSatietyAdd, e.BuffMoraleAdd, e.BuffStaminaAdd, e.BuffVitalityAdd },
-            Loss: e == null ? z4 : new double[] { e.BuffSatietyDel, e.BuffMoraleDel, e.BuffStaminaDel, e.BuffVitalityDel },
+            AtStart: e == null ? zeroStats : new double[] { e.BuffSatietyStart, e.BuffMoraleStart, e.BuffStaminaStart, e.BuffVitalityStart },
+            AtEnd: e == null ? zeroStats : new double[] { e.BuffSatietyEnd, e.BuffMoraleEnd, e.BuffStaminaEnd, e.BuffVitalityEnd },
+            Max: e == null ? zeroStats : new double[] { e.BuffSatietyMax, e.BuffMoraleMax, e.BuffStaminaMax, e.BuffVitalityMax },
+            Gain: e == null ? zeroStats : new double[] { e.BuffSatietyAdd, e.BuffMoraleAdd, e.BuffStaminaAdd, e.BuffVitalityAdd },
+            Loss: e == null ? zeroStats : new double[] { e.BuffSatietyDel, e.BuffMoraleDel, e.BuffStaminaDel, e.BuffVitalityDel },
             Speed: e?.BuffSpeed ?? 0,
-            SatietyFood: e == null ? z11 : SatietyFood(e),
-            MoraleFood: e == null ? z11 : MoraleFood(e),
+            SatietyFood: e == null ? zeroFoods : SatietyFood(e),
+            MoraleFood: e == null ? zeroFoods : MoraleFood(e),
             Cures: CuresOf.TryGetValue(buffId, out List<int>? cures) ? cures : NoItems,
             Suppressors: suppressedBy);
     }

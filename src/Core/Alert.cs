@@ -111,7 +111,7 @@ public sealed class AlertWatch
             var zone = FitnessZone(reading.Value);
             // Worked example: at 41, the value minus 2 is 39, which is zone 1, so near weakened
             // stays recorded. At 42 or more it is recorded back to zone 0.
-            if (Move(4, zone, FitnessZone(reading.Value - FitnessRearm), isFirst) && options.Fitness)
+            if (Move((int)AlertStat.Fitness, zone, FitnessZone(reading.Value - FitnessRearm), isFirst) && options.Fitness)
             {
                 alerts.Add(new Alert(
                     AlertStat.Fitness,

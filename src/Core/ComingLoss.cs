@@ -27,8 +27,8 @@ public static class ComingLoss
             }
         }
 
-        var byStat = new IReadOnlyList<LossLine>[4];
-        for (int stat = 0; stat < 4; stat++)
+        var byStat = new IReadOnlyList<LossLine>[BuffRule.Stats];
+        for (int stat = 0; stat < BuffRule.Stats; stat++)
         {
             var lines = new List<LossLine>();
             double ratioNow = stat < lossRatioNow.Count ? lossRatioNow[stat] : 0;

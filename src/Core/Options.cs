@@ -9,7 +9,7 @@ public sealed record Options(
   bool Tooltips = true,
   bool GameText = true,
   bool Cures = true,
-  int BarSize = 80,
-  int BuffSize = 80,
+  int BarSize = BarSize.Default,
+  int BuffSize = BarSize.Default,
   bool Fitness = true,
-  int TooltipSize = 80);
+  int TooltipSize = BarSize.TooltipDefault);

@@ -22,7 +22,7 @@ public static class PageData
             return NoPlayer;
         }
         // Defaults: all flags on, and 80 for each size.
-        options ??= new Options(true, true, true, true, true, 80, 80, true, 80);
+        options ??= new Options();
 
         var data = new System.Text.StringBuilder(1024);
         // Keys and list order make up a contract with the page script, which reads entries by

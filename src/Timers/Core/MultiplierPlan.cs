@@ -91,5 +91,5 @@ public sealed class MultiplierPlan
 
     /// <summary>The plan under which nothing changes.</summary>
     public static readonly MultiplierPlan Unchanged =
-        new(1, 1, new double?[CategoryCount], new Dictionary<int, double>());
+        new(Limits.Default, Limits.Default, new double?[CategoryCount], new Dictionary<int, double>());
 }

@@ -49,8 +49,8 @@ public static class TabPage
             }
 
             writer.WriteEndArray();
-            writer.WriteNumber("min", 0.1);
-            writer.WriteNumber("max", 100.0);
+            writer.WriteNumber("min", Limits.Min);
+            writer.WriteNumber("max", Limits.Max);
             writer.WriteNumber("timeScale", timeScale);
             WriteBuffs(writer, plan, buffs);
             writer.WriteStartArray("problems");
@@ -158,7 +158,7 @@ public static class TabPage
     {
         if (!root.TryGetProperty("categories", out JsonElement element) ||
             element.ValueKind != JsonValueKind.Array ||
-            element.GetArrayLength() != 7)
+            element.GetArrayLength() != MultiplierPlan.CategoryCount)
         {
             return null;
         }
