@@ -16,8 +16,7 @@ internal static class GameTexts
 
     public static (int satietyMin, int max)? WellFedRule()
     {
-        (int _, int satietyMin, int max)? record = WellFed();
-        return record is { } r ? (r.satietyMin, r.max) : null;
+        return WellFed() is { } r ? (r.satietyMin, r.max) : null;
     }
 
     public static GameNames Names(bool isChinese)

@@ -36,18 +36,18 @@ public static class ComingLoss
             // The loss ratio at `when` no longer counts the buffs that have ended by then.
             double Scale(double when)
             {
-                double leftInClock = ratioNow;
+                double ratioThen = ratioNow;
                 foreach ((BuffTime state, BuffRule rule) in active)
                 {
                     if (state.EndsAt < when)
                     {
                         // Strict less-than: a buff still counts at the very moment it ends.
-                        leftInClock -= rule.Loss[stat] * Math.Max(1, state.Layers);
+                        ratioThen -= rule.Loss[stat] * Math.Max(1, state.Layers);
                     }
                 }
                 // Example: a ratio of 0.2 with one ending buff worth 0.3 gives 1 - 0.1 = 0.9; the
                 // result never goes below zero.
-                return Math.Max(0, 1 + leftInClock);
+                return Math.Max(0, 1 + ratioThen);
             }
 
             foreach ((BuffTime state, BuffRule rule) in active)
@@ -56,7 +56,7 @@ public static class ComingLoss
                 double amount = 0;
                 if (rule.Interval > 0 && rule.Every[stat] < 0)
                 {
-                    double chill = -rule.Every[stat] * layers
+                    double perTick = -rule.Every[stat] * layers
                         * (rule.IsCold ? coldFactor : 1);
                     // Only whole intervals left count: 25 seconds with a 10 second interval gives
                     // 2 ticks.
@@ -65,7 +65,7 @@ public static class ComingLoss
                     {
                         // Ticks are counted back from the end, each scaled by the ratio in force
                         // at its time.
-                        amount += chill * Scale(state.EndsAt - i * rule.Interval);
+                        amount += perTick * Scale(state.EndsAt - i * rule.Interval);
                     }
                 }
                 if (rule.AtEnd[stat] < 0)

@@ -24,24 +24,24 @@ public static class GainSources
             {
                 continue;
             }
-            List<GainSource> stars = byStat[stat];
-            int at = stars.FindIndex(source => source.Name == name);
+            List<GainSource> sources = byStat[stat];
+            int at = sources.FindIndex(source => source.Name == name);
             if (at >= 0)
             {
-                stars[at] = stars[at] with { Ratio = stars[at].Ratio + part };
+                sources[at] = sources[at] with { Ratio = sources[at].Ratio + part };
             }
             else
             {
-                stars.Add(new GainSource(name, part));
+                sources.Add(new GainSource(name, part));
             }
         }
 
-        foreach (List<GainSource> stars in byStat)
+        foreach (List<GainSource> sources in byStat)
         {
             // Dropping happens after summing, so parts that cancel out vanish.
-            stars.RemoveAll(source => Math.Abs(source.Ratio) < Smallest);
+            sources.RemoveAll(source => Math.Abs(source.Ratio) < Smallest);
             // Largest impact first, whatever its sign.
-            stars.Sort((a, b) => Math.Abs(b.Ratio).CompareTo(Math.Abs(a.Ratio)));
+            sources.Sort((a, b) => Math.Abs(b.Ratio).CompareTo(Math.Abs(a.Ratio)));
         }
         return byStat;
     }

@@ -47,10 +47,9 @@ public static class PageCalls
     public static string Quote(string text)
     {
         var builder = new System.Text.StringBuilder(text.Length + 2).Append('"');
-        string raw = text;
-        for (int i = 0; i < raw.Length; i++)
+        for (int i = 0; i < text.Length; i++)
         {
-            char value = raw[i];
+            char value = text[i];
             // Control characters and the two line separators go out as \u escapes.
             if (value < ' ' || value is '\u2028' or '\u2029')
             {

@@ -144,7 +144,7 @@ public static class PageData
     /// Amounts keep two places, ratios four; a value that is not finite goes out as 0.
     /// </summary>
     private static string Amount(double amount) =>
-        double.IsFinite(amount) ? R(amount, 2) : "0";
+        double.IsFinite(amount) ? Rounded(amount, 2) : "0";
 
     private static void AppendList<T>(System.Text.StringBuilder data, IReadOnlyList<T> items,
         Action<System.Text.StringBuilder, T> append)
@@ -159,10 +159,10 @@ public static class PageData
         }
     }
 
-    private static string Ratio(double ratio) => double.IsFinite(ratio) ? R(ratio, 4) : "0";
+    private static string Ratio(double ratio) => double.IsFinite(ratio) ? Rounded(ratio, 4) : "0";
 
     // Adding zero turns a negative zero left by rounding into zero.
-    private static string R(double value, int digits) =>
+    private static string Rounded(double value, int digits) =>
         (Math.Round(value, digits) + 0).ToString("0." + new string('#', digits),
             CultureInfo.InvariantCulture);
 

@@ -9,9 +9,9 @@ public readonly record struct StatRatios(
     double NaturalGain,
     double NaturalLoss);
 
-/// <summary>One active BuffModel, flattened to primitives. <paramref name="Duration"/>
+/// <summary>One active BuffArgs, flattened to primitives. <paramref name="Duration"/>
 /// is the buff's <c>remainTime</c>. Layers is 1 for single-stack effects.</summary>
-/// ConfigId stays an int — the ui resolves it against Il2CppCfgBuff.
+/// ConfigId stays an int — the ui resolves it against Config_Buff.
 public readonly record struct BuffTime(
     int ConfigId,
     int EndsAt,

@@ -16,18 +16,18 @@ public static class Scaling
         if (gross <= 0) return ratio;
 
         double scaledSeconds = gross * multiplier;
-        if (baseSeconds > 0 && (double)baseSeconds * scaledSeconds > Limits.MaxPartSeconds)
+        if (baseSeconds > 0 && baseSeconds * scaledSeconds > Limits.MaxPartSeconds)
             scaledSeconds = Limits.MaxPartSeconds / baseSeconds;
         return (float)(scaledSeconds - 1.0);
     }
 
     public static float Bonus(float seconds, double multiplier) =>
         !IsUsable(seconds) || Limits.IsOne(multiplier) ? seconds
-            : (float)Math.Clamp((double)seconds * multiplier, -Limits.MaxPartSeconds, Limits.MaxPartSeconds);
+            : (float)Math.Clamp(seconds * multiplier, -Limits.MaxPartSeconds, Limits.MaxPartSeconds);
 
     public static float Passed(float seconds, double multiplier) =>
         !IsUsable(seconds) || seconds <= 0 || Limits.IsOne(multiplier) ? seconds
-            : (float)Math.Min((double)seconds * multiplier, Limits.MaxPartSeconds);
+            : (float)Math.Min(seconds * multiplier, Limits.MaxPartSeconds);
 
     public static double? Remaining(
         double remainingSeconds, double from, double to) {

@@ -137,9 +137,8 @@ public static class TabPage
             writer.WriteBoolean("good", entry.IsGood);
             writer.WriteNumber("cat", entry.Category);
             writer.WriteNumber("seconds", entry.Seconds);
-            double own;
             // 0 when the buff has no multiplier of its own.
-            writer.WriteNumber("own", plan.Buffs.TryGetValue(entry.Id, out own) ? own : 0.0);
+            writer.WriteNumber("own", plan.Buffs.TryGetValue(entry.Id, out double own) ? own : 0.0);
             writer.WriteNumber("mult", resolved.Value);
             // The enum name in lower case, the form the page reads.
             writer.WriteString("from", resolved.Source.ToString().ToLowerInvariant());
